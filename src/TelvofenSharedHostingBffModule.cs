@@ -33,6 +33,7 @@ public class TelvofenSharedHostingBffModule : AbpModule
     public override void ConfigureServices(ServiceConfigurationContext context)
     {
         var configuration = context.Services.GetConfiguration();
+        context.Services.AddHttpClient();
         ConfigureAuthentication(context, configuration);
     }
 
