@@ -151,9 +151,12 @@ app.MapPost("/connect/token", async (HttpRequest request) =>
             : Refused("invalid_grant");
     }
 
-    return form["grant_type"] == "refresh_token" && refreshTokens.TryRemove(form["refresh_token"].ToString(), out var grant)
-        ? Tokens(request, grant, null)
-        : Refused(form["grant_type"] == "refresh_token" ? "invalid_grant" : "unsupported_grant_type");
+    if (form["grant_type"] != "refresh_token")
+    {
+        return Refused("unsupported_grant_type");
+    }
+
+    return refreshTokens.TryRemove(form["refresh_token"].ToString(), out var grant) ? Tokens(request, grant, null) : Refused("invalid_grant");
 });
 
 app.MapMethods("/connect/userinfo", ["GET", "POST"], (HttpRequest request) =>
