@@ -1,6 +1,7 @@
 // Stand-in for the AuthServer (an ABP OpenID Connect server) that the BFF signs users in with, and for
 // the downstream API behind the BFF's proxy. Authorization code flow with PKCE and form_post, refresh
-// token rotation, userinfo and end-session; all state in memory, a fresh RSA signing key at each start.
+// tokens (rotated unless RotateRefreshTokens is false), userinfo and end-session; all state in memory,
+// a fresh RSA signing key at each start.
 using System.Buffers.Text;
 using System.Collections.Concurrent;
 using System.Net;
@@ -51,13 +52,13 @@ IResult LoginForm(IEnumerable<KeyValuePair<string, Microsoft.Extensions.Primitiv
     parameters.Where(p => p.Key != "username").Select(p => KeyValuePair.Create(p.Key, p.Value.ToString())),
     $"<p>{message}</p><label>User name <input name=\"username\" autofocus/></label> <button>Sign in</button>");
 
-IResult Tokens(HttpRequest request, Grant grant, string? nonce)
+IResult Tokens(HttpRequest request, Grant grant, string? nonce, bool newRefreshToken = true)
 {
     var now = DateTimeOffset.UtcNow;
     var accessToken = Handle();
     accessTokens[accessToken] = (grant, now.AddSeconds(lifetime));
     string? refreshToken = null;
-    if (grant.Scope.Split(' ').Contains("offline_access"))
+    if (newRefreshToken && grant.Scope.Split(' ').Contains("offline_access"))
     {
         refreshToken = Handle();
         refreshTokens[refreshToken] = grant;
@@ -156,7 +157,12 @@ app.MapPost("/connect/token", async (HttpRequest request) =>
         return Refused("unsupported_grant_type");
     }
 
-    return refreshTokens.TryRemove(form["refresh_token"].ToString(), out var grant) ? Tokens(request, grant, null) : Refused("invalid_grant");
+    // Rotated, a refresh token is spent and a new one comes with the tokens; else it stays valid.
+    var rotate = app.Configuration.GetValue("RotateRefreshTokens", true);
+    var refreshToken = form["refresh_token"].ToString();
+    return (rotate ? refreshTokens.TryRemove(refreshToken, out var grant) : refreshTokens.TryGetValue(refreshToken, out grant))
+        ? Tokens(request, grant, null, rotate)
+        : Refused("invalid_grant");
 });
 
 app.MapMethods("/connect/userinfo", ["GET", "POST"], (HttpRequest request) =>
