@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authentication.OpenIdConnect;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -27,8 +28,8 @@ public class TelvofenSharedHostingBffModule : AbpModule
     private const string LoginRetryCookieName = ".Oblalix.OidcLoginRetry";
     private const int DefaultRefreshThresholdMinutes = 5;
     private static readonly SemaphoreSlim RefreshLock = new(1, 1);
-    private static string? LastRefreshedFromToken;
-    private static (string AccessToken, string? RefreshToken, DateTimeOffset ExpiresAt)? LastRefreshedTokens;
+    // 刷新结果按换出它的旧 refresh_token 缓存，到新 access_token 过期为止。
+    private static readonly MemoryCache LastRefreshedTokens = new(new MemoryCacheOptions());
 
     public override void ConfigureServices(ServiceConfigurationContext context)
     {
@@ -203,10 +204,12 @@ public class TelvofenSharedHostingBffModule : AbpModule
         try
         {
             // 还有一种情况，两个请求都进来了，到这里时，都认为需要刷新，然后只有第一个是实际执行了刷新，
-            // 但第二个请求返回后也到了这里，较少回到原点再读一下 refresh token
-            if (LastRefreshedFromToken == refreshToken && LastRefreshedTokens != null)
+            // 第二个请求到这里时取回同一 refresh_token 换出的、比 Cookie 里更新的 token，不再刷新
+            if (LastRefreshedTokens.TryGetValue(refreshToken,
+                    out (string AccessToken, string? RefreshToken, DateTimeOffset ExpiresAt) cached)
+                && cached.ExpiresAt > expiresAt)
             {
-                ApplyRefreshedTokens(context, tokens, LastRefreshedTokens.Value);
+                ApplyRefreshedTokens(context, tokens, cached);
                 return;
             }
 
@@ -262,8 +265,7 @@ public class TelvofenSharedHostingBffModule : AbpModule
                 newAccessToken,
                 newRefreshToken,
                 DateTimeOffset.UtcNow.AddSeconds(expiresIn));
-            LastRefreshedFromToken = refreshToken;
-            LastRefreshedTokens = updated;
+            LastRefreshedTokens.Set(refreshToken, updated, updated.Item3);
             ApplyRefreshedTokens(context, tokens, updated);
         }
         catch (Exception ex)
@@ -281,7 +283,9 @@ public class TelvofenSharedHostingBffModule : AbpModule
         List<AuthenticationToken> tokens,
         (string AccessToken, string? RefreshToken, DateTimeOffset ExpiresAt) refreshed)
     {
-        tokens.RemoveAll(t => t.Name is "access_token" or "refresh_token" or "expires_at");
+        // 响应里没有新的 refresh_token（未轮换）时保留原来的
+        tokens.RemoveAll(t => t.Name is "access_token" or "expires_at"
+                              || (t.Name == "refresh_token" && !string.IsNullOrWhiteSpace(refreshed.RefreshToken)));
         tokens.Add(new AuthenticationToken { Name = "access_token", Value = refreshed.AccessToken });
         if (!string.IsNullOrWhiteSpace(refreshed.RefreshToken))
         {

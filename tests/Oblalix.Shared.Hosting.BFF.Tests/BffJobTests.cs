@@ -99,6 +99,7 @@ public class BffJobTests : IClassFixture<BffFixture>
     public async Task Refresh_happens_once_within_the_threshold_and_a_refused_one_signs_out()
     {
         var configuration = _fixture.App.Services.GetRequiredService<IConfiguration>();
+        var authServerConfiguration = _fixture.AuthServer.Services.GetRequiredService<IConfiguration>();
         var (_, cookie, _) = await SignInAsync("");
         var token = "Bearer " + Ticket(cookie).Properties.GetTokenValue("access_token");
 
@@ -110,6 +111,7 @@ public class BffJobTests : IClassFixture<BffFixture>
         try
         {
             var (renewed, first) = await ApiAsync(cookie);
+            await ApiAsync((await SignInAsync("")).Cookie); // another session refreshes in between
             var (_, second) = await ApiAsync(cookie);
             Assert.NotEqual(token, first.GetProperty("authorization").GetString());
             Assert.Equal(first.GetProperty("authorization").GetString(), second.GetProperty("authorization").GetString());
@@ -121,9 +123,16 @@ public class BffJobTests : IClassFixture<BffFixture>
             var (signedOut, anonymous) = await ApiAsync(revoked);
             Assert.Equal(JsonValueKind.Null, anonymous.GetProperty("authorization").ValueKind);
             Assert.Contains(signedOut.Headers.GetValues("Set-Cookie"), c => c.StartsWith(".Bff.AuthCookies=;"));
+
+            // An AuthServer that keeps refresh tokens answers without a new one; the old one stays and renews again.
+            authServerConfiguration["RotateRefreshTokens"] = "false";
+            var (keptRenewed, kept) = await ApiAsync((await SignInAsync("")).Cookie);
+            var (_, renewedAgain) = await ApiAsync(CookiesOf(keptRenewed));
+            Assert.NotEqual(kept.GetProperty("authorization").GetString(), renewedAgain.GetProperty("authorization").GetString());
         }
         finally
         {
+            authServerConfiguration["RotateRefreshTokens"] = "true";
             configuration["AuthServer:TokenRefreshThresholdMinutes"] = "5";
         }
     }
