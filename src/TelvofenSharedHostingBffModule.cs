@@ -117,39 +117,39 @@ public class TelvofenSharedHostingBffModule : AbpModule
 
                     return Task.CompletedTask;
                 };
-                options.Events.OnAuthorizationCodeReceived = ca =>
+                options.Events.OnAuthorizationCodeReceived = context =>
                 {
                     string? tenant = null;
-                    if (ca.Properties?.Items.TryGetValue("tenant", out var storedTenant) == true
+                    if (context.Properties?.Items.TryGetValue("tenant", out var storedTenant) == true
                         && !string.IsNullOrWhiteSpace(storedTenant))
                     {
                         tenant = storedTenant;
-                        if (ca.TokenEndpointRequest != null)
+                        if (context.TokenEndpointRequest != null)
                         {
-                            ca.TokenEndpointRequest.Parameters["_tenant"] = tenant;
+                            context.TokenEndpointRequest.Parameters["_tenant"] = tenant;
                         }
                     }
 
                     return Task.CompletedTask;
                 };
-                options.Events.OnAuthenticationFailed = cb =>
+                options.Events.OnAuthenticationFailed = context =>
                 {
-                    cb.HttpContext.RequestServices
+                    context.HttpContext.RequestServices
                         .GetRequiredService<ILoggerFactory>()
                         .CreateLogger(OidcLogCategory)
-                        .LogWarning(cb.Exception,
+                        .LogWarning(context.Exception,
                             "OIDC 认证票据校验失败：{Message}；Path={Path}",
-                            cb.Exception?.Message,
-                            cb.HttpContext.Request.Path.Value);
+                            context.Exception?.Message,
+                            context.HttpContext.Request.Path.Value);
                     return Task.CompletedTask;
                 };
-                options.Events.OnTokenValidated = cc =>
+                options.Events.OnTokenValidated = context =>
                 {
                     return Task.CompletedTask;
                 };
-                options.Events.OnRemoteFailure = cd =>
+                options.Events.OnRemoteFailure = context =>
                 {
-                    return HandleRemoteFailureAsync(cd);
+                    return HandleRemoteFailureAsync(context);
                 };
             });
         }
