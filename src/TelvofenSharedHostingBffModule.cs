@@ -119,14 +119,12 @@ public class TelvofenSharedHostingBffModule : AbpModule
                 };
                 options.Events.OnAuthorizationCodeReceived = context =>
                 {
-                    string? tenant = null;
                     if (context.Properties?.Items.TryGetValue("tenant", out var storedTenant) == true
                         && !string.IsNullOrWhiteSpace(storedTenant))
                     {
-                        tenant = storedTenant;
                         if (context.TokenEndpointRequest != null)
                         {
-                            context.TokenEndpointRequest.Parameters["_tenant"] = tenant;
+                            context.TokenEndpointRequest.Parameters["_tenant"] = storedTenant;
                         }
                     }
 
@@ -182,8 +180,7 @@ public class TelvofenSharedHostingBffModule : AbpModule
             ? configuredMinutes
             : DefaultRefreshThresholdMinutes;
 
-        const string expiresAtRaw = "expires_at";
-        if (!DateTimeOffset.TryParse(tokens.FirstOrDefault(t => t.Name == expiresAtRaw)?.Value,
+        if (!DateTimeOffset.TryParse(tokens.FirstOrDefault(t => t.Name == "expires_at")?.Value,
                 System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.RoundtripKind,
                 out var expiresAt))
@@ -264,8 +261,8 @@ public class TelvofenSharedHostingBffModule : AbpModule
             var updated = (
                 newAccessToken,
                 newRefreshToken,
-                DateTimeOffset.UtcNow.AddSeconds(expiresIn));
-            LastRefreshedTokens.Set(refreshToken, updated, updated.Item3);
+                ExpiresAt: DateTimeOffset.UtcNow.AddSeconds(expiresIn));
+            LastRefreshedTokens.Set(refreshToken, updated, updated.ExpiresAt);
             ApplyRefreshedTokens(context, tokens, updated);
         }
         catch (Exception ex)

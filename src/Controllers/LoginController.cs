@@ -36,12 +36,11 @@ public class LoginController : Controller
     [HttpGet("Logout")]
     public ActionResult Logout()
     {
-        var redirectUrl = "/";
         // Signs out of both the local cookie and the provider.
         return SignOut(
             new AuthenticationProperties
             {
-                RedirectUri = redirectUrl
+                RedirectUri = "/"
             },
             "Cookies",
             "oidc");
